@@ -117,7 +117,7 @@ namespace LevelEditor
 
         public Game1()
         {
-            Content.RootDirectory = AppDomain.CurrentDomain.BaseDirectory + " /Content";
+            Content.RootDirectory = AppDomain.CurrentDomain.BaseDirectory + "/Content";
             SpriteEngine.Initialize(this, 1280, 720);
 
         }
