@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
@@ -45,13 +47,28 @@ namespace Tests
         public static void Set(object target, string name, object value)
         {
             Type type = target as Type ?? target.GetType();
-            type.GetField(name, ALL).SetValue(target is Type ? null : target, value);
+            FieldInfo field = type.GetField(name, ALL);
+            if (field.FieldType.IsEnum) value = Enum.ToObject(field.FieldType, value);
+            field.SetValue(target is Type ? null : target, value);
         }
 
         public static object Call(object target, string name, params object[] args)
         {
             Type type = target as Type ?? target.GetType();
             return type.GetMethod(name, ALL).Invoke(target is Type ? null : target, args);
+        }
+
+        /// <summary>The game's own Game1 after its first frame, on its title screen.</summary>
+        public static SnakeRPG.Game1 NewGame()
+        {
+            Reset(typeof(SnakeRPG.Main));
+            Reset(typeof(SnakeRPG.Audio));
+            // A disposed Game closes OpenAL but leaves MonoGame's sound system marked as open.
+            Set(typeof(SoundEffect), "_systemState", 0);
+            var game = new SnakeRPG.Game1();
+            game.Content.RootDirectory = Path.Combine(Root, "002_SnakeRPG", "Content");
+            game.RunOneFrame();
+            return game;
         }
 
         /// <summary>Draws one frame of the game into a texture and reads one pixel of it.</summary>
@@ -66,10 +83,26 @@ namespace Tests
             return pixel[0];
         }
 
-        /// <summary>Runs a static class's field initializers again, as at a new start.</summary>
+        static Dictionary<FieldInfo, object> initialValues = new Dictionary<FieldInfo, object>();
+
+        /// <summary>
+        /// Gives a static class back the field values it started with (taken on the first call),
+        /// with new copies of its arrays and new empty collections, as at a new start of the program.
+        /// </summary>
         public static void Reset(Type type)
         {
-            type.TypeInitializer.Invoke(null, null);
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+            {
+                if (field.IsLiteral) continue;
+                if (!initialValues.ContainsKey(field))
+                    initialValues[field] = field.GetValue(null) is Array start ? start.Clone() : field.GetValue(null);
+                object value = initialValues[field];
+                if (value is Array array)
+                    value = array.Clone();
+                else if (value is System.Collections.ICollection)
+                    value = Activator.CreateInstance(value.GetType());
+                field.SetValue(null, value);
+            }
         }
     }
 }

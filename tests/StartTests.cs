@@ -30,13 +30,8 @@ namespace Tests
         public void GameStartsOnTheTitleScreenWithItsMusic()
         {
             NewWorkFolder();
-            Reset(typeof(SnakeRPG.Main));
-            Reset(typeof(SnakeRPG.Audio));
-            using (var game = new SnakeRPG.Game1())
+            using (var game = NewGame())
             {
-                game.Content.RootDirectory = Path.Combine(Root, "002_SnakeRPG", "Content");
-                game.RunOneFrame();
-
                 Assert.True(SnakeRPG.Main.onTitleScreen);
                 Assert.Equal(SoundState.Playing, Get<SoundEffectInstance>(typeof(SnakeRPG.Audio), "currentMusic").State);
                 Assert.NotNull(Get<VBXSE.Sprite>(typeof(SnakeRPG.Main), "titleScreenSprite"));
