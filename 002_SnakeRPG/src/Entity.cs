@@ -140,7 +140,7 @@ namespace SnakeRPG
                 case EntityPresets.Sea:
                     name = "Sea";
                     sprite = CreateSprite("sea");
-                    interactScript = new string[] { "if(notwallhack)", "{", "instantdeath()", "}" };
+                    interactScript = new string[] { "if(notwallhack)", "{", "instantdeath()", "block()", "}" };
                     break;
                 #endregion
                 #region MoneyGate

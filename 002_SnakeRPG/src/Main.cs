@@ -508,6 +508,7 @@ namespace SnakeRPG
 
 		public static void HandleInput()
 		{
+			bool titleScreen = onTitleScreen;
 			oldKeyboardState = newKeyBoardState;
 			newKeyBoardState = Keyboard.GetState();
 
@@ -553,8 +554,9 @@ namespace SnakeRPG
 			if(KeyPressed(Keys.F) || (newKeyBoardState.IsKeyDown(Keys.LeftAlt) || newKeyBoardState.IsKeyDown(Keys.RightAlt)) && KeyPressed(Keys.Enter)) VBXSE.SpriteEngine.ToggleFullscreen();
 
 			if(KeyPressed(Keys.Escape)) running = false;
-			// Space also confirms on the title screen, so pausing is limited to gameplay.
-			if(KeyPressed(Keys.Space) && !onTitleScreen)
+			// Space also confirms on the title screen, so pausing is limited to frames that began
+			// in gameplay.
+			if(KeyPressed(Keys.Space) && !titleScreen)
 			{
 				if(paused)
 				{
