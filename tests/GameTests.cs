@@ -54,8 +54,10 @@ namespace Tests
         [Fact]
         public void NewGameStartsOnTheStartMapWithItsHud()
         {
-            using (var play = new Play())
+            using (var play = new Play(false))
             {
+                play.Press(Keys.Space);
+                play.Press(Keys.Space);
                 play.Frame();
                 Assert.False(Main.onTitleScreen);
                 Assert.False(S<bool>("paused"));
