@@ -36,7 +36,7 @@ namespace VBXSE
         {
             animation = animations[name];
             animationTimer = 0;
-            currentImage = Array.IndexOf(names, animation.firstImageName);
+            Animate(0);
         }
 
         public void Animate(float milliseconds)

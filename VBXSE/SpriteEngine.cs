@@ -45,11 +45,7 @@ namespace VBXSE
         public static void Update(GameTime gameTime)
         {
             float milliseconds = (float)gameTime.ElapsedGameTime.TotalMilliseconds;
-            foreach (GObject gobject in gobjects.ToList())
-            {
-                Sprite sprite = gobject as Sprite;
-                if (sprite != null) sprite.Animate(milliseconds);
-            }
+            foreach (Sprite sprite in gobjects.OfType<Sprite>()) sprite.Animate(milliseconds);
         }
 
         public static void Draw(GameTime gameTime)

@@ -162,6 +162,8 @@ namespace Tests
                 Entity slime = play.Bump(Slime);
                 Assert.Equal((14, 5, 1), (play.Snake.x, slime.health, S<System.Collections.Generic.List<Particle>>("particles").Count));
                 Assert.Equal(Color.Red, slime.sprite.color);
+                play.Frame(350);
+                Assert.Equal(1, slime.sprite.currentImage);
                 slime.TakeAction();
                 Assert.Equal(20, play.Snake.health);
                 play.Snake.experience = 28;
