@@ -205,6 +205,20 @@ namespace Tests
         }
 
         [Fact]
+        public void DyingOnItsOwnTailGivesNoGoldOrExperience()
+        {
+            using (var play = new Play())
+            {
+                play.Snake.gold = 7;
+                play.Snake.experience = 5;
+                play.Snake.health = 3;
+                Main.MoveSnake(1, 0);
+                Main.MoveSnake(-1, 0);
+                Assert.Equal((14, 9, 25, 4, 3), (play.Snake.x, play.Snake.y, play.Snake.health, play.Snake.gold, play.Snake.experience));
+            }
+        }
+
+        [Fact]
         public void LeavingAnEdgeEntersTheLinkedMapAndSaves()
         {
             NewWorkFolder();
@@ -223,6 +237,24 @@ namespace Tests
                 Assert.Equal(0, play.Snake.x);
                 Assert.Equal("fields", S<string>("currentMusic"));
                 Assert.True(File.Exists("save1.dat"));
+            }
+        }
+
+        [Fact]
+        public void LeavingAnUnlinkedEdgeGoesOnAndTurningBackReturns()
+        {
+            NewWorkFolder();
+            WriteMap("start.srm", "welcome");
+            using (var play = new Play(true, false))
+            {
+                play.Snake.SetPosition(29, 9);
+                Main.MoveSnake(1, 0);
+                Assert.Null(play.Map);
+                Assert.Equal((0, "welcome"), (play.Snake.x, S<string>("currentMusic")));
+                play.Frame();
+                Main.MoveSnake(0, 1);
+                Main.MoveSnake(-1, 0);
+                Assert.Equal(("start.srm", 29, 10), (play.Map.filename, play.Snake.x, play.Snake.y));
             }
         }
 

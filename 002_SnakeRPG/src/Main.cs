@@ -923,11 +923,14 @@ namespace SnakeRPG
 			}
 
 			// ReceiveDamage returns true when the target died; the killer then takes the target's
-			// experience and gold.
+			// experience and gold, unless it killed itself.
 			if(target.ReceiveDamage(source.strength,true))
 			{
-				source.experience += target.experience;
-				source.gold += target.gold;
+				if(source != target)
+				{
+					source.experience += target.experience;
+					source.gold += target.gold;
+				}
 				if(source == snake)
 				{
 					if(target != snake)
@@ -1560,7 +1563,7 @@ namespace SnakeRPG
 
 		private static void PlayMapMusic()
 		{
-			if(map.music != currentMusic)
+			if(map != null && map.music != currentMusic)
 			{
 				Audio.Start(map.music,true);
 				currentMusic = map.music;
