@@ -121,7 +121,7 @@ namespace Tests
             {
                 Entity wall = play.Bump(Wall);
                 Assert.Equal((14, 12, 0.5f), (play.Snake.x, play.Snake.health, S<float>("movementFreeze")));
-                Assert.DoesNotContain(wall, play.Map.entities);
+                Assert.True(play.Map.entities.Remove(wall));
                 Entity softwall = play.Bump(Softwall);
                 Assert.Equal((14, 12), (play.Snake.x, play.Snake.health));
                 Assert.Contains(softwall, play.Map.entities);
@@ -141,6 +141,8 @@ namespace Tests
                 Assert.Equal((18, 2, 0), (play.Snake.x, play.Snake.gold, play.Map.entities.Count));
                 play.Bump(MessageTrigger, 0, "Hello there");
                 Assert.Equal("HELLO THERE ", play.Message);
+                play.Bump(MessageTrigger, 0, "One [n] two [n] three");
+                Assert.Equal("ONE TWO", play.Message);
 
                 play.Bump(UpgradeHealth);
                 play.Bump(UpgradeStrength);

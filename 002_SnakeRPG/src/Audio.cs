@@ -83,7 +83,11 @@ namespace SnakeRPG
 
         public static void Stop()
         {
-            if (currentMusic != null) currentMusic.Stop();
+            if (currentMusic != null)
+            {
+                currentMusic.Stop();
+                currentMusic.Dispose();
+            }
             currentMusic = null;
         }
     }

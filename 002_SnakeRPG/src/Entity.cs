@@ -49,14 +49,13 @@ namespace SnakeRPG
 
         /// <summary>
         /// Shared by every solid preset: unless wall-hacking, bumping it costs half the player's
-        /// health, then the snake dies, freezes and is blocked.
+        /// health, then the snake freezes and is blocked; the obstacle itself stays.
         /// </summary>
         private static string[] script_Crash = new string[] {
             "if(notwallhack)",
             "{",
             "sound(gethit)",
             "percentualdamage(50)",
-            "die()",
             "freeze(500)",
             "block()",
             "}"};

@@ -1067,15 +1067,16 @@ namespace SnakeRPG
 				if(wordPos == words.Length)
 				{
 					loop = false;
-					textMessages[lineCount-1].text += buildingString;
+					if(lineCount <= textMessages.Length) textMessages[lineCount-1].text += buildingString;
 				}else
 				{
 					int length = Convert.ToInt32(VBXSE.SpriteEngine.spriteFont.MeasureString(buildingString + " " + words[wordPos]).X);
 					// Lines wrap at 580 pixels of measured width or at an "[N]" token; the message
-					// is upper-cased first, so "[n]" matches too.
+					// is upper-cased first, so "[n]" matches too. The box holds two lines, so words
+					// past the second line are left out.
 					if(length >= 580 || words[wordPos] == "[N]")
 					{
-						textMessages[lineCount-1].text += buildingString;
+						if(lineCount <= textMessages.Length) textMessages[lineCount-1].text += buildingString;
 						buildingString = "";
 						if(words[wordPos] != "[N]") buildingString += words[wordPos];
 						lineCount++;
@@ -1091,7 +1092,7 @@ namespace SnakeRPG
 			textTimer = 3;
 			textMessages[0].SetY(MESSAGE_SINGLE_Y);
 			// With two lines the first line moves up so the pair stays centred in the box.
-			if(lineCount == 2) textMessages[0].SetY(MESSAGE_DOUBLE_Y);
+			if(lineCount >= 2) textMessages[0].SetY(MESSAGE_DOUBLE_Y);
 			for(int count = 0; count < textMessages.Length; count++)
 			{
 				textMessages[count].SetX(640-VBXSE.SpriteEngine.spriteFont.MeasureString(textMessages[count].text).X/2);
@@ -1129,7 +1130,7 @@ namespace SnakeRPG
 
 			try
 			{
-				FileStream strm = new FileStream(saveFile, FileMode.Create);
+				using FileStream strm = new FileStream(saveFile, FileMode.Create);
 				BinaryWriter wrtr = new BinaryWriter(strm);
 
 				// The header is written as nine single-byte chars; Load reads them back one
@@ -1209,7 +1210,7 @@ namespace SnakeRPG
 
 				try
 				{
-					FileStream strm = new FileStream(saveFile, FileMode.Open);
+					using FileStream strm = new FileStream(saveFile, FileMode.Open);
 					BinaryReader rdr = new BinaryReader(strm);
 
 					// Any header mismatch or a save version newer than VERSION leaves the current
@@ -1702,7 +1703,7 @@ namespace SnakeRPG
 					{
 						try
 						{
-							FileStream strm = new FileStream(saveFile, FileMode.Open);
+							using FileStream strm = new FileStream(saveFile, FileMode.Open);
 							BinaryReader rdr = new BinaryReader(strm);
 
 							// Skips the 9 header characters written by Save as single ASCII bytes;
