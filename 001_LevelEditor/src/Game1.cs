@@ -72,10 +72,9 @@ namespace LevelEditor
 
 		public string[] SpriteNames = { "none", "custom", "wall", "slime", "grass", "path", "tree", "spawn", "upgrade_health", "upgrade_strength", "sea", "moneygate", "message", "healingcircle", "graypath", "innsign", "upgrade_speed", "softwall", "npc", "slime_static", "nothing", "furniture", "redslime", "blueslime", "blackslime", "coin" };
 		/// <summary>
-		/// These are the TileType values Grass, Path and GrayPath; they go to the ground layer and
-		/// every other type goes to the entity layer.
+		/// These types go to the ground layer and every other type goes to the entity layer.
 		/// </summary>
-		public int[] underTiles = { 4, 5, 14 };
+		public TileType[] underTiles = { TileType.Grass, TileType.Path, TileType.GrayPath };
 		
 		TileType chosenTile = TileType.None;
 		TileType[,] mapEntities = new TileType[MAP_WIDTH, MAP_HEIGHT];
@@ -134,9 +133,9 @@ namespace LevelEditor
             cursor = SpriteEngine.CreateSprite("cursor");
             cursor.depth = -200f;
 			
-			Sprite ii = SpriteEngine.CreateSprite("interface");
-			ii.SetPosition(0, 0);
-			ii.depth = -100f;
+			Sprite interfaceSprite = SpriteEngine.CreateSprite("interface");
+			interfaceSprite.SetPosition(0, 0);
+			interfaceSprite.depth = -100f;
 			
 			chosenTileSprite = SpriteEngine.CreateMultiSprite(SpriteNames, 32, 48, 2f);
 			chosenTileSprite.depth = -150f;
@@ -198,30 +197,30 @@ namespace LevelEditor
 			{
 				for (int x = 0; x < 3; x++)
 				{
-					int ci = 0;
+					int image = 0;
 					// A null slot compares unequal to "" and would show as linked; ClearMap and
 					// Load keep every slot as a string.
-					if (neighboringMaps[x, y] != "") { ci = 1; }
-					mapLinkIndicators[x, y].currentImage = ci;
+					if (neighboringMaps[x, y] != "") { image = 1; }
+					mapLinkIndicators[x, y].currentImage = image;
 				}
 			}
 			
 			//tiletype setting
-			int t = 0;
+			int step = 0;
 			int newScroll = newMouseState.ScrollWheelValue;
 			int diff = newScroll - scrollWheelValue; 
 			scrollWheelValue = newScroll;
 			// Only the sign of the wheel change counts, so one frame moves the selection by at
 			// most one entry however far the wheel turned.
-			if (diff > 0) { t = 1; }
-			if (diff < 0) { t = -1; }
-			int cc = (int)chosenTile;
-			cc += t;
+			if (diff > 0) { step = 1; }
+			if (diff < 0) { step = -1; }
+			int chosenIndex = (int)chosenTile;
+			chosenIndex += step;
 			// The chosen tile wraps at either end of SpriteNames, so SpriteNames must list one
 			// name per TileType in enum order.
-			if (cc > SpriteNames.Length - 1) { cc = 0; }
-			if (cc < 0) { cc = SpriteNames.Length - 1; }
-			chosenTile = (TileType)cc;
+			if (chosenIndex > SpriteNames.Length - 1) { chosenIndex = 0; }
+			if (chosenIndex < 0) { chosenIndex = SpriteNames.Length - 1; }
+			chosenTile = (TileType)chosenIndex;
 			
 			chosenTileSprite.currentImage = (int)chosenTile;
 			
@@ -245,22 +244,22 @@ namespace LevelEditor
 			{
 				if (newKeyboardState.IsKeyDown(Keys.LeftControl) || newKeyboardState.IsKeyDown(Keys.RightControl))
 				{
-					string ct = CHANGE_NEIGHBOR_TEXT;
+					string reason = CHANGE_NEIGHBOR_TEXT;
 					// The two digits are column then row, 1 to 3, for the numpad layout: NumPad7
 					// is "11" (top-left), NumPad3 is "33" (bottom-right). NumPad5 adds nothing
 					// because the centre is this map.
-					if (KeyPressed(Keys.NumPad7)) { ct += "11"; }
-					else if (KeyPressed(Keys.NumPad8)) { ct += "21"; }
-					else if (KeyPressed(Keys.NumPad9)) { ct += "31"; }
-					else if (KeyPressed(Keys.NumPad4)) { ct += "12"; }
-					else if (KeyPressed(Keys.NumPad6)) { ct += "32"; }
-					else if (KeyPressed(Keys.NumPad1)) { ct += "13"; }
-					else if (KeyPressed(Keys.NumPad2)) { ct += "23"; }
-					else if (KeyPressed(Keys.NumPad3)) { ct += "33"; }
+					if (KeyPressed(Keys.NumPad7)) { reason += "11"; }
+					else if (KeyPressed(Keys.NumPad8)) { reason += "21"; }
+					else if (KeyPressed(Keys.NumPad9)) { reason += "31"; }
+					else if (KeyPressed(Keys.NumPad4)) { reason += "12"; }
+					else if (KeyPressed(Keys.NumPad6)) { reason += "32"; }
+					else if (KeyPressed(Keys.NumPad1)) { reason += "13"; }
+					else if (KeyPressed(Keys.NumPad2)) { reason += "23"; }
+					else if (KeyPressed(Keys.NumPad3)) { reason += "33"; }
 					
-					if (ct.Length > CHANGE_NEIGHBOR_TEXT.Length)
+					if (reason.Length > CHANGE_NEIGHBOR_TEXT.Length)
 					{
-						StartEnteringText(ct, "Set map " + ct.Substring(CHANGE_NEIGHBOR_TEXT.Length) +" to:");
+						StartEnteringText(reason, "Set map " + reason.Substring(CHANGE_NEIGHBOR_TEXT.Length) +" to:");
 					}
 				}
 				else if (newKeyboardState.IsKeyDown(Keys.LeftAlt) || newKeyboardState.IsKeyDown(Keys.RightAlt))
@@ -430,8 +429,8 @@ namespace LevelEditor
 			// replaced.
 			if (type != TileType.None)
 			{
-				float posX = (x * 32 )+ OFFSET_X;
-				float posY = (y * 32 );
+				float posX = x * SPRITE_WIDTH + OFFSET_X;
+				float posY = y * SPRITE_HEIGHT;
 				Sprite s = SpriteEngine.CreateSprite(SpriteNames[(int)type], new Vector2(posX, posY), 1f);
 
 				if (IsUnderTile(type))
@@ -462,10 +461,9 @@ namespace LevelEditor
 		
 		bool IsUnderTile(TileType type)
 		{
-			int intType = (int)type;
 			for (int i = 0; i < underTiles.Length; i++)
 			{
-				if (underTiles[i] == intType) { return true; }
+				if (underTiles[i] == type) { return true; }
 			}
 			return false;
 		}
@@ -511,7 +509,7 @@ namespace LevelEditor
 				{
 					// Header
 					writer.Write(new char[] { 'S', 'N', 'A', 'K', 'E', 'R', 'P', 'G' });
-					writer.Write((byte)MAP_FILE_VERSION);
+					writer.Write(MAP_FILE_VERSION);
 					
 					
 					//Write the neighbour map names and their lengths
@@ -642,9 +640,9 @@ namespace LevelEditor
 					{
 						for (int x = 0; x < MAP_WIDTH; x++)
 						{
-							byte ttile = reader.ReadByte();
-							mapTiles[x, y] = (TileType)ttile;
-							CreateThingSprite((TileType)ttile, x, y);
+							TileType tile = (TileType)reader.ReadByte();
+							mapTiles[x, y] = tile;
+							CreateThingSprite(tile, x, y);
 						}
 					}
 					
@@ -653,14 +651,13 @@ namespace LevelEditor
 					{
 						for (int x = 0; x < MAP_WIDTH; x++)
 						{
-							byte tile = reader.ReadByte();
-							TileType ttype = (TileType)tile;
-							mapEntities[x, y] = ttype;
+							TileType type = (TileType)reader.ReadByte();
+							mapEntities[x, y] = type;
 							// An entity carries extra data only for MoneyGate (a 4-byte int) and
 							// MessageTrigger (a length byte and ASCII text), and this switch must
 							// match the one in Save exactly, or every later entity byte is read
 							// from the wrong offset.
-							switch (ttype)
+							switch (type)
 							{
 								case TileType.MoneyGate:
 									{
@@ -674,7 +671,7 @@ namespace LevelEditor
 										break;
 									}
 							}
-							CreateThingSprite(ttype, x, y);
+							CreateThingSprite(type, x, y);
 						}
 					}
 					
