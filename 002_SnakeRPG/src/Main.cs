@@ -40,7 +40,7 @@ namespace SnakeRPG
 		public const int START_STRENGTH = 10;
 
 		private static KeyboardState oldKeyboardState = Keyboard.GetState();
-		private static KeyboardState newKeyBoardState = Keyboard.GetState();
+		private static KeyboardState newKeyboardState = Keyboard.GetState();
 
 		public static bool DEBUGMODE = false;
 
@@ -48,8 +48,7 @@ namespace SnakeRPG
 		public static List<Particle> particles = new List<Particle>();
 		private static float cameraSpeedX = 0;
 		private static float cameraSpeedY = 0;
-		private static bool updateInterrupt = false
-		;
+		private static bool updateInterrupt = false;
 		private static Map[,] neighboringMaps = new Map[3, 3];
 
 		//Entity stats
@@ -395,7 +394,7 @@ namespace SnakeRPG
 
 				int count = source.IndexOf("(") + 1;
 				bool readingString = true;
-				bool insideParentheses = false;
+				bool insideQuotes = false;
 				int nestLevel = 1;
 
 				while(readingString)
@@ -407,7 +406,7 @@ namespace SnakeRPG
 					// nested parentheses stay part of the argument text.
 					if(nestLevel == 1)
 					{
-						if((check == ")" || check == ",")&& insideParentheses == false)
+						if((check == ")" || check == ",")&& insideQuotes == false)
 						{
 							add = false;
 							string resultedString = accumulator.ToString();
@@ -423,10 +422,10 @@ namespace SnakeRPG
 
 					if(add == true)
 					{
-						if(check == "(" && insideParentheses == false)
+						if(check == "(" && insideQuotes == false)
 						nestLevel += 1;
 
-						if(check == ")" && insideParentheses == false)
+						if(check == ")" && insideQuotes == false)
 						nestLevel -= 1;
 
 						accumulator.Append(check);
@@ -434,7 +433,7 @@ namespace SnakeRPG
 						// The quote toggle means commas and parentheses inside a quoted string are
 						// copied literally.
 						if(check == "\"")
-						insideParentheses = !insideParentheses;
+						insideQuotes = !insideQuotes;
 					}
 
 					count++;
@@ -509,8 +508,8 @@ namespace SnakeRPG
 		public static void HandleInput()
 		{
 			bool titleScreen = onTitleScreen;
-			oldKeyboardState = newKeyBoardState;
-			newKeyBoardState = Keyboard.GetState();
+			oldKeyboardState = newKeyboardState;
+			newKeyboardState = Keyboard.GetState();
 
 			if(!onTitleScreen)
 			{
@@ -551,7 +550,7 @@ namespace SnakeRPG
 
 			// Alt and Enter together are grouped by operator precedence: F alone, or Alt held
 			// while Enter is newly pressed, toggles fullscreen.
-			if(KeyPressed(Keys.F) || (newKeyBoardState.IsKeyDown(Keys.LeftAlt) || newKeyBoardState.IsKeyDown(Keys.RightAlt)) && KeyPressed(Keys.Enter)) VBXSE.SpriteEngine.ToggleFullscreen();
+			if(KeyPressed(Keys.F) || (newKeyboardState.IsKeyDown(Keys.LeftAlt) || newKeyboardState.IsKeyDown(Keys.RightAlt)) && KeyPressed(Keys.Enter)) VBXSE.SpriteEngine.ToggleFullscreen();
 
 			if(KeyPressed(Keys.Escape)) running = false;
 			// Space also confirms on the title screen, so pausing is limited to frames that began
@@ -573,7 +572,7 @@ namespace SnakeRPG
 		public static bool KeyPressed(Keys key)
 		{
 			// True only on the first frame a key goes down, so holding a key acts once.
-			if(newKeyBoardState.IsKeyDown(key) && oldKeyboardState.IsKeyUp(key)) return true;
+			if(newKeyboardState.IsKeyDown(key) && oldKeyboardState.IsKeyUp(key)) return true;
 			else return false;
 		}
 
@@ -642,17 +641,17 @@ namespace SnakeRPG
 			snake.health = START_HEALTH;
 			snake.maxHealth = START_HEALTH;
 			snake.strength = START_STRENGTH;
-			snake.speed = 2.0f;
-			snake.gold = 0;
+			snake.speed = START_SPEED;
+			snake.gold = START_GOLD;
 
-			level = 3;
+			level = START_LEVEL;
 
 			snake.experience = 0;
-			nextExperience = 30;
-			upgradePoints = 3;
+			nextExperience = START_NEXTXP;
+			upgradePoints = START_UPGRADEPOINTS;
 
 			snake.name = "Snake";
-			snake.direction = Direction.East;
+			snake.direction = START_DIRECTION;
 			snake.x = START_POS_X;
 			snake.y = START_POS_Y;
 			snake.damageColor = Color.Red;
@@ -741,7 +740,7 @@ namespace SnakeRPG
 					//GUI
 					textHP.text = "HP: "+snake.health+"/"+snake.maxHealth;
 					// Above 80 percent health shows green, below 40 percent red, otherwise yellow.
-					float hpFraction = (float)snake.health/(float)snake.maxHealth;
+					float hpFraction = (float)snake.health/snake.maxHealth;
 					if(hpFraction > 0.8f) textHP.color = Color.LightGreen;
 					else if(hpFraction < 0.4f) textHP.color = Color.Red;
 					else textHP.color = Color.Yellow;
@@ -773,7 +772,7 @@ namespace SnakeRPG
 
 		public static void MoveSnake(int x, int y)
 		{
-			bool speak = true;
+			bool move = true;
 			int futureX = snake.x + x;
 			int futureY = snake.y + y;
 			if(map != null)
@@ -782,10 +781,10 @@ namespace SnakeRPG
 				// "block" stops the move.
 				if(InteractEntity(futureX, futureY))
 				{
-					speak = false;
+					move = false;
 				}
 			}
-			if(speak)
+			if(move)
 			{
 				//Move tiles around
 				int nextX = snake.x;
@@ -793,22 +792,22 @@ namespace SnakeRPG
 				snake.SetPosition(snake.x + x,snake.y + y);
 				for(int count = 0; count < snake.tail.Count; count++)
 				{
-					Entity tale = snake.tail[count];
+					Entity segment = snake.tail[count];
 					// Segments already on the tile being vacated are skipped; stacked segments at
 					// the start or after respawn unfold one by one as the snake moves.
-					if(tale.x != nextX || tale.y != nextY)
+					if(segment.x != nextX || segment.y != nextY)
 					{
 						int tempX = nextX;
 						int tempY = nextY;
-						nextX = tale.x;
-						nextY = tale.y;
+						nextX = segment.x;
+						nextY = segment.y;
 						// Each segment is rotated to face the tile it moves into, matching the
 						// head's quarter-turn per direction.
-						if(tale.y < tempY) tale.sprite.rotation = 0;
-						if(tale.x > tempX) tale.sprite.rotation = (float)Math.PI/2;
-						if(tale.y > tempY) tale.sprite.rotation = (float)Math.PI;
-						if(tale.x < tempX) tale.sprite.rotation = (float)Math.PI+(float)Math.PI/2;
-						tale.SetPosition(tempX,tempY);
+						if(segment.y < tempY) segment.sprite.rotation = 0;
+						if(segment.x > tempX) segment.sprite.rotation = (float)Math.PI/2;
+						if(segment.y > tempY) segment.sprite.rotation = (float)Math.PI;
+						if(segment.x < tempX) segment.sprite.rotation = (float)Math.PI+(float)Math.PI/2;
+						segment.SetPosition(tempX,tempY);
 					}
 				}
 
@@ -837,14 +836,14 @@ namespace SnakeRPG
 					SwitchMap(mapSwapX,mapSwapY);
 					// Positions are shifted by a whole map width or height so the snake appears on
 					// the opposite edge of the new map.
-					int offsetX = -mapSwapX * 30;
-					int offsetY = -mapSwapY * 20;
+					int offsetX = -mapSwapX * MAP_WIDTH;
+					int offsetY = -mapSwapY * MAP_HEIGHT;
 
 					snake.SetPosition(snake.x + offsetX,snake.y + offsetY);
 					for(int count = 0; count < snake.tail.Count; count++)
 					{
-						Entity tale = snake.tail[count];
-						tale.SetPosition(tale.x + offsetX,tale.y + offsetY);
+						Entity segment = snake.tail[count];
+						segment.SetPosition(segment.x + offsetX,segment.y + offsetY);
 					}
 					CenterCamera();
 					// After centring, the camera is offset by one tile back, so the normal easing
@@ -891,10 +890,10 @@ namespace SnakeRPG
 
 			for(int count = 0; count < snake.tail.Count; count++)
 			{
-				Entity tale = snake.tail[count];
-				if(tale.x == x && tale.y == y)
+				Entity segment = snake.tail[count];
+				if(segment.x == x && segment.y == y)
 				{
-					return tale;
+					return segment;
 				}
 			}
 			if(snake.x == x && snake.y == y) return snake;
@@ -1012,10 +1011,10 @@ namespace SnakeRPG
 			snake.sprite.rotation = rotation;
 			for(int count = 0; count < snake.tail.Count; count++)
 			{
-				Entity tale = snake.tail[count];
-				tale.SetPosition(spawnX,spawnY);
-				tale.direction = spawnDirection;
-				tale.sprite.rotation = rotation;
+				Entity segment = snake.tail[count];
+				segment.SetPosition(spawnX,spawnY);
+				segment.direction = spawnDirection;
+				segment.sprite.rotation = rotation;
 			}
 			snake.health = snake.maxHealth;
 			// Half of gold and experience is lost, rounded down in the loss; for example 7 gold
@@ -1397,17 +1396,15 @@ namespace SnakeRPG
 
 						// Some entity kinds carry extra data right after their id, which must be
 						// read here to keep the tile stream aligned.
-						switch(entityid)
+						switch((Entity.EntityPresets)entityid)
 						{
-							//Change Type Script
-							case 11:
+							case Entity.EntityPresets.MoneyGate:
 							{
 								targetEntity.parameterInt = rdr.ReadInt32();
 							}
 							break;
 
-							//Static text
-							case 12:
+							case Entity.EntityPresets.MessageTrigger:
 							{
 								int stringLen = rdr.ReadByte();
 								targetEntity.parameterString = ASCIIEncoding.ASCII.GetString(rdr.ReadBytes(stringLen));
@@ -1634,7 +1631,7 @@ namespace SnakeRPG
 			if(logoTimer > 1.0f) logoTimer = 1.0f;
 			titleScreenSprite.SetY(LOGO_OFFSET-logoTimer*LOGO_OFFSET);
 
-			if(titleScreenTimer > 3.0f)
+			if(titleScreenTimer > TITLE_READY)
 			{
 				for(int count = 0; count < titleScreenOptions.Count; count++)
 				{
