@@ -54,7 +54,7 @@ namespace SnakeRPG
 
             for (int i = 0; i < musicFiles.Length; i++)
             {
-                // Music keys are lowercased here, so Start expects "thenslimeking"-style lowercase
+                // Music keys are lowercased here, so Start expects lowercase
                 // names such as "theslimeking", while the asset path keeps the original casing.
                 musics.Add(musicFiles[i].ToLower(), content.Load<SoundEffect>("Music/" + musicFiles[i]));
             }
