@@ -5,9 +5,7 @@ using System.Linq;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Vector2 = Microsoft.Xna.Framework.Vector2;
 using Microsoft.Xna.Framework.Input;
-using Keys = Microsoft.Xna.Framework.Input.Keys;
 using VBXSE;
 
 namespace SnakeRPG
@@ -1521,14 +1519,14 @@ namespace SnakeRPG
 			{
 				for(int x = 0; x < 3; x++)
 				{
-					bool blockLoad = true;
+					bool copy = true;
 					// Cells on the newly exposed edge are not copied, because their source index
 					// would fall outside the array; they are loaded below.
-					if(y==0 && relativeY == -1) blockLoad = false;
-					if(y==2 && relativeY == 1) blockLoad = false;
-					if(x==0 && relativeX == -1) blockLoad = false;
-					if(x==2 && relativeX == 1) blockLoad = false;
-					if(blockLoad)
+					if(y==0 && relativeY == -1) copy = false;
+					if(y==2 && relativeY == 1) copy = false;
+					if(x==0 && relativeX == -1) copy = false;
+					if(x==2 && relativeX == 1) copy = false;
+					if(copy)
 					{
 						newMaps[x,y] = neighboringMaps[x+relativeX,y+relativeY];
 					}
